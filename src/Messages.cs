@@ -42,7 +42,7 @@ internal sealed class ClipboardWindow(Action<uint> onChanged)
             IsBackground = true,
             Name = "clipboard"
         };
-        thread.SetApartmentState(ApartmentState.STA);
+        thread.TrySetApartmentState(ApartmentState.STA);
         thread.Start();
         _ready.Wait(TimeSpan.FromSeconds(5));
     }
