@@ -40,6 +40,31 @@ internal sealed class ScreenCapture : IDisposable
         });
     }
 
+    /// <summary>
+    /// Duplicates the output whose desktop coordinates hold (x, y), on a device of its adapter;
+    /// bounds is that output's rect on the virtual desktop.
+    /// </summary>
+    public static ScreenCapture Open(int x, int y, out Box bounds)
+    {
+        using var factory = DXGI.CreateDXGIFactory1<IDXGIFactory1>();
+        for (uint a = 0; factory.EnumAdapters1(a, out var adapter).Success; a++)
+        using (adapter)
+        {
+            for (uint o = 0; adapter.EnumOutputs(o, out var output).Success; o++)
+            using (output)
+            {
+                var d = output.Description.DesktopCoordinates;
+                if (x < d.Left || x >= d.Right || y < d.Top || y >= d.Bottom) continue;
+                D3D11.D3D11CreateDevice(adapter, Vortice.Direct3D.DriverType.Unknown, DeviceCreationFlags.None,
+                    [Vortice.Direct3D.FeatureLevel.Level_11_0], out ID3D11Device device, out ID3D11DeviceContext ctx).CheckError();
+                using var output1 = output.QueryInterface<IDXGIOutput1>();
+                bounds = new Box(d.Left, d.Top, d.Right - d.Left, d.Bottom - d.Top);
+                return new ScreenCapture(device, ctx, output1.DuplicateOutput(device), bounds.W, bounds.H);
+            }
+        }
+        throw new InvalidOperationException("no-display");
+    }
+
     private RawRect[] _dirty = new RawRect[64];
     private OutduplMoveRect[] _moves = new OutduplMoveRect[16];
     private byte[] _shape = new byte[16384];
