@@ -57,15 +57,20 @@ internal static class FrameServer
             if (reader.ReadLine() is not { } token || !Grants.TryRemove(token, out var grant)) return;
             bool closed = false;
             var session = grant.Session;
-            var readLoop = Task.Run(() =>
+            _ = Task.Run(() =>
             {
                 try
                 {
                     while (reader.ReadLine() is { } line)
                     {
-                        if (session == null || line.Length == 0) continue;
-                        using var doc = JsonDocument.Parse(line);
-                        session.Apply(doc.RootElement);
+                        if (session == null) continue;
+                        // A line that is no input message is dropped, and the stream goes on.
+                        try
+                        {
+                            using var doc = JsonDocument.Parse(line);
+                            session.Apply(doc.RootElement);
+                        }
+                        catch { }
                     }
                 }
                 catch { }

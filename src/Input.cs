@@ -75,10 +75,14 @@ internal sealed class InputSession
 
     public void Apply(JsonElement m)
     {
-        if (DryRun is { } dry) { dry(m.GetRawText()); return; }
         lock (this)
         {
             if (Revoked) return;
+            if (DryRun is { } dry)
+            {
+                dry(m.GetRawText());
+                return;
+            }
             switch (m.GetProperty("t").GetString())
             {
                 case "move":
