@@ -48,10 +48,10 @@ internal static class FrameServer
 
     private static void Serve(TcpClient client)
     {
-        using var _ = client;
+        using var connection = client;
         try
         {
-            var stream = client.GetStream();
+            var stream = connection.GetStream();
             var reader = new StreamReader(stream);
             // TryRemove makes the token good for one connection.
             if (reader.ReadLine() is not { } token || !Grants.TryRemove(token, out var grant)) return;
