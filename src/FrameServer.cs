@@ -96,8 +96,7 @@ internal static class FrameServer
                 if (cap == null)
                 {
                     cap = ScreenCapture.Open(rect.X, rect.Y, out var d);
-                    clip = new Box(rect.X - d.X, rect.Y - d.Y,
-                        Math.Min(rect.X + rect.W, d.X + d.W) - rect.X, Math.Min(rect.Y + rect.H, d.Y + d.H) - rect.Y);
+                    clip = Clip([rect with { X = rect.X - d.X, Y = rect.Y - d.Y }], new Box(0, 0, d.W, d.H))[0];
                     whole = true;
                 }
                 dirty.Clear();
