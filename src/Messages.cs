@@ -288,10 +288,10 @@ internal static class CursorShapes
         width = (int)info.Width;
         height = (int)info.Height;
         int pitch = (int)info.Pitch;
-        int type = (int)info.Type;
+        var type = (PointerShapeType)info.Type;
         // Monochrome data stacks the AND mask over the XOR mask, so the reported height is
         // doubled: 32x64 becomes 32x32.
-        if (type == (int)OutduplPointerShapeType.Monochrome) height /= 2; // AND + XOR stacked
+        if (type == PointerShapeType.Monochrome) height /= 2; // AND + XOR stacked
         if (width <= 0 || height <= 0 || width > 256 || height > 256) return null;
 
         var rgba = new byte[width * height * 4];
@@ -300,7 +300,7 @@ internal static class CursorShapes
             for (int x = 0; x < width; x++)
             {
                 int o = (y * width + x) * 4;
-                if (type == (int)OutduplPointerShapeType.Monochrome)
+                if (type == PointerShapeType.Monochrome)
                 {
                     // Pixel x=10 is bit 0x20 of byte 1 in its row.
                     int bit = 0x80 >> (x & 7); // source bit order, MSB first
@@ -328,7 +328,7 @@ internal static class CursorShapes
                 byte b = buf[p], g = buf[p + 1], r = buf[p + 2], a = buf[p + 3];
                 // In masked color, alpha 0 means an opaque replace. Nonzero alpha with black is
                 // transparent; with any other color it is an XOR, drawn as gray.
-                if (type == (int)OutduplPointerShapeType.MaskedColor)
+                if (type == PointerShapeType.MaskedColor)
                 {
                     if (a == 0) a = 255; // opaque
                     else if ((r | g | b) == 0) a = 0; // explicit transparency

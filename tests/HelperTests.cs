@@ -215,18 +215,18 @@ public class HelperTests
         // Monochrome: the AND row, then the XOR row. AND 0 draws XOR's black or white; AND 1 with
         // XOR 0 is transparent, with XOR 1 an inversion drawn gray.
         var mono = CursorShapes.ToRgba([0b0011_0000, 0b0101_0000],
-            new OutduplPointerShapeInfo { Type = 1, Width = 4, Height = 2, Pitch = 1 }, out int w, out int h);
+            new OutduplPointerShapeInfo { Type = (uint)PointerShapeType.Monochrome, Width = 4, Height = 2, Pitch = 1 }, out int w, out int h);
         Assert.Equal((4, 1), (w, h));
         Assert.Equal([0, 0, 0, 255, 255, 255, 255, 255, 0, 0, 0, 0, 40, 40, 40, 255], mono);
         // Masked colour, BGRA: alpha 0 replaces the screen; alpha on black is transparent, on a
         // colour an inversion.
         var masked = CursorShapes.ToRgba([10, 20, 30, 0, 0, 0, 0, 255, 10, 20, 30, 255],
-            new OutduplPointerShapeInfo { Type = 4, Width = 3, Height = 1, Pitch = 12 }, out _, out _);
+            new OutduplPointerShapeInfo { Type = (uint)PointerShapeType.MaskedColor, Width = 3, Height = 1, Pitch = 12 }, out _, out _);
         Assert.Equal([30, 20, 10, 255, 0, 0, 0, 0, 40, 40, 40, 255], masked);
         // Colour: premultiplied alpha is undone.
         var color = CursorShapes.ToRgba([32, 64, 0, 128],
-            new OutduplPointerShapeInfo { Type = 2, Width = 1, Height = 1, Pitch = 4 }, out _, out _);
+            new OutduplPointerShapeInfo { Type = (uint)PointerShapeType.Color, Width = 1, Height = 1, Pitch = 4 }, out _, out _);
         Assert.Equal([0, 127, 63, 128], color);
-        Assert.Null(CursorShapes.ToRgba([], new OutduplPointerShapeInfo { Type = 2, Width = 257, Height = 1 }, out _, out _));
+        Assert.Null(CursorShapes.ToRgba([], new OutduplPointerShapeInfo { Type = (uint)PointerShapeType.Color, Width = 257, Height = 1 }, out _, out _));
     }
 }
