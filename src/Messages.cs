@@ -5,7 +5,7 @@ using Vortice.DXGI;
 namespace Jaltato.Helper;
 
 // ============================================================================
-// ClipboardWindow.cs — the clipboard wire.
+// ClipboardWindow — the clipboard wire.
 //
 //   windows -> host: {"ev":"clip","seq":7,"files":true}      // sequence number only
 //   host -> windows: {"c":"clip-get-files","rid":9}
@@ -171,25 +171,25 @@ internal sealed class ClipboardWindow(Action<uint> onChanged)
         if (block == 0) return false;
         var p = Native.GlobalLock(block);
         // pFiles = 20: the path list starts right after the header.
-        System.Runtime.InteropServices.Marshal.WriteInt32(p, 0, 20);
-        System.Runtime.InteropServices.Marshal.WriteInt32(p, 4, 0);
-        System.Runtime.InteropServices.Marshal.WriteInt32(p, 8, 0);
-        System.Runtime.InteropServices.Marshal.WriteInt32(p, 12, 0);
-        System.Runtime.InteropServices.Marshal.WriteInt32(p, 16, 1); // fWide
+        Marshal.WriteInt32(p, 0, 20);
+        Marshal.WriteInt32(p, 4, 0);
+        Marshal.WriteInt32(p, 8, 0);
+        Marshal.WriteInt32(p, 12, 0);
+        Marshal.WriteInt32(p, 16, 1); // fWide
         // GMEM_ZEROINIT already supplies every null terminator, so only the characters are copied.
         int offset = 20;
         foreach (var f in files)
         {
-            var chars2 = f.ToCharArray();
-            System.Runtime.InteropServices.Marshal.Copy(chars2, 0, p + offset, chars2.Length);
+            var pathChars = f.ToCharArray();
+            Marshal.Copy(pathChars, 0, p + offset, pathChars.Length);
             // The offset is in bytes: (chars + 1) * 2.
-            offset += (chars2.Length + 1) * 2;
+            offset += (pathChars.Length + 1) * 2;
         }
 
         Native.GlobalUnlock(block);
         nint effect = Native.GlobalAlloc(Native.GMEM_MOVEABLE | Native.GMEM_ZEROINIT, 4);
         var ep = Native.GlobalLock(effect);
-        System.Runtime.InteropServices.Marshal.WriteInt32(ep, DROPEFFECT_COPY);
+        Marshal.WriteInt32(ep, DROPEFFECT_COPY);
         Native.GlobalUnlock(effect);
         if (!Open())
         {
