@@ -73,7 +73,7 @@ internal class Program
 
         // A missing property reads as 0. Math.Round rounds halves to even, so 2.5 becomes 2 and
         // 3.5 becomes 4.
-        static int I(JsonElement e, string name) =>
+        static int IntOf(JsonElement e, string name) =>
             e.TryGetProperty(name, out var v) ? (int)Math.Round(v.GetDouble()) : 0;
 
         // The tag is required. A missing property or a null value throws, which ends up as an
@@ -81,7 +81,7 @@ internal class Program
         static string TagOf(JsonElement e) =>
             e.GetProperty("tag").GetString() ?? throw new ArgumentException("tag");
 
-        Box Rect(JsonElement e) => new(I(e, "x"), I(e, "y"), I(e, "w"), I(e, "h"));
+        Box Rect(JsonElement e) => new(IntOf(e, "x"), IntOf(e, "y"), IntOf(e, "w"), IntOf(e, "h"));
 
         string? line;
         while ((line = stdin.ReadLine()) is not null)
@@ -168,9 +168,9 @@ internal class Program
                         break;
                     case "clip-set-files":
                         // Null and empty entries are dropped before they reach SetFiles.
-                        var dropped = r.GetProperty("files").EnumerateArray().Select(e => e.GetString() ?? "")
+                        var files = r.GetProperty("files").EnumerateArray().Select(e => e.GetString() ?? "")
                             .Where(s => s.Length > 0).ToList();
-                        clip!.Invoke(() => clip.SetFiles(dropped)).ContinueWith(t => Write(w =>
+                        clip!.Invoke(() => clip.SetFiles(files)).ContinueWith(t => Write(w =>
                         {
                             w.WriteNumber("rid", rid);
                             // A fault in SetFiles is reported as ok:false, not as an error.
@@ -202,7 +202,7 @@ internal class Program
         // Utf8JsonWriter does not indent by default, so each message stays on one line.
         void Write(Action<Utf8JsonWriter> write)
         {
-            using var ms = new System.IO.MemoryStream();
+            using var ms = new MemoryStream();
             using (var w = new Utf8JsonWriter(ms))
             {
                 w.WriteStartObject();
