@@ -130,9 +130,9 @@ internal sealed class ScreenCapture : IDisposable
             if (_moves.Length < mCount) _moves = new OutduplMoveRect[mCount];
             // Move destinations count as changed, since this caller copies pixels and does not
             // replay moves.
-            if (_dup.GetFrameMoveRects((uint)(_moves.Length * mStride), _moves, out uint got).Success)
+            if (_dup.GetFrameMoveRects((uint)(_moves.Length * mStride), _moves, out uint moveBytes).Success)
             {
-                int mc = (int)(got / (uint)mStride);
+                int mc = (int)(moveBytes / (uint)mStride);
                 for (int i = 0; i < mc; i++)
                     Add(dirty, _moves[i].DestinationRect);
             }
@@ -145,9 +145,9 @@ internal sealed class ScreenCapture : IDisposable
             }
             int dCount = (int)(n / (uint)rStride) + 1;
             if (_dirty.Length < dCount) _dirty = new RawRect[dCount];
-            if (_dup.GetFrameDirtyRects((uint)(_dirty.Length * rStride), _dirty, out uint got2).Success)
+            if (_dup.GetFrameDirtyRects((uint)(_dirty.Length * rStride), _dirty, out uint dirtyBytes).Success)
             {
-                int dc = (int)(got2 / (uint)rStride);
+                int dc = (int)(dirtyBytes / (uint)rStride);
                 for (int i = 0; i < dc; i++) Add(dirty, _dirty[i]);
             }
             else dirty.Add(new Box(0, 0, Width, Height));
