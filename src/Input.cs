@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Runtime.InteropServices;
 using System.Text.Json;
 
 namespace Jaltato.Helper;
@@ -10,7 +11,7 @@ internal static class InputInjector
 
     public static void Send(Native.INPUT input)
     {
-        if (Native.SendInput(1, [input], System.Runtime.InteropServices.Marshal.SizeOf<Native.INPUT>()) < 1)
+        if (Native.SendInput(1, [input], Marshal.SizeOf<Native.INPUT>()) < 1)
             Failed?.Invoke();
     }
 
