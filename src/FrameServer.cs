@@ -95,7 +95,15 @@ internal static class FrameServer
             {
                 if (cap == null)
                 {
-                    cap = ScreenCapture.Open(rect.X, rect.Y, out var d);
+                    // A display that is gone or refuses duplication is tried again while the
+                    // stream lasts.
+                    Box d;
+                    try { cap = ScreenCapture.Open(rect.X, rect.Y, out d); }
+                    catch
+                    {
+                        Thread.Sleep(100);
+                        continue;
+                    }
                     clip = Clip([rect with { X = rect.X - d.X, Y = rect.Y - d.Y }], new Box(0, 0, d.W, d.H))[0];
                     whole = true;
                 }

@@ -159,7 +159,7 @@ public class HelperTests
     }
 
     [Fact]
-    public void CapGrantStreamSendsTheClippedRectThenWhatChangedInIt()
+    public void CapGrantStreamSendsTheClippedRectThenWhatChangedAndOutlastsALostDisplay()
     {
         static (byte, byte, byte) Pixel(int x, int y) => ((byte)(x * 3), (byte)(y * 5), (byte)(x + y));
         string path = Path.Combine(Path.GetTempPath(), $"screen-{Guid.NewGuid():N}.ppm");
@@ -183,6 +183,15 @@ public class HelperTests
         (frame, pixels) = Until(stream, "frame");
         Assert.Equal("[[5,3,1,1]]", frame.GetProperty("rects").GetRawText());
         Assert.Equal([3, 2, 1, 255], pixels);
+
+        // The display shrinks away from the rect, so the capture is lost and cannot reopen; when
+        // it comes back, the stream goes on with the whole rect.
+        Show(path, Screen(32, 24, Pixel));
+        Thread.Sleep(1000);
+        Show(path, Screen(64, 48, Pixel));
+        (frame, pixels) = Until(stream, "frame");
+        Assert.Equal("[[0,0,24,18]]", frame.GetProperty("rects").GetRawText());
+        Assert.Equal(expected, pixels);
         File.Delete(path);
     }
 
