@@ -59,7 +59,14 @@ internal sealed class ScreenCapture : IDisposable
                     [Vortice.Direct3D.FeatureLevel.Level_11_0], out ID3D11Device device, out ID3D11DeviceContext ctx).CheckError();
                 using var output1 = output.QueryInterface<IDXGIOutput1>();
                 bounds = new Box(d.Left, d.Top, d.Right - d.Left, d.Bottom - d.Top);
-                return new ScreenCapture(device, ctx, output1.DuplicateOutput(device), bounds.W, bounds.H);
+                try { return new ScreenCapture(device, ctx, output1.DuplicateOutput(device), bounds.W, bounds.H); }
+                catch
+                {
+                    // Duplication is refused on a secure desktop; the stream tries again soon.
+                    ctx.Dispose();
+                    device.Dispose();
+                    throw;
+                }
             }
         }
         throw new InvalidOperationException("no-display");
